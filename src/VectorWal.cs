@@ -326,6 +326,12 @@ public sealed partial class VectorWal
         return Result.Success();
     }
 
+    /// <summary>
+    /// Judges an existing log's header the way Replay does, so a log that Replay would refuse is
+    /// never appended to.
+    /// </summary>
+    private static Result ValidateExistingHeader(IFileAccessPort files, string path) => ValidateHeader(files.ReadAllBytes(path));
+
     private static byte[] EncodeFrame(VectorWalOp op, ReadOnlySpan<byte> payload)
     {
         byte[] frame = new byte[6 + payload.Length + WalCrcSize];
