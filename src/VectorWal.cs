@@ -1,7 +1,7 @@
 using System.Buffers.Binary;
 using BelvoNia.Format;
 using MishimaWire.Hashing;
-using MishimaWire.IO;
+using LorrovexWire.IO;
 using Robotico.Result;
 
 namespace BelvoNia.Storage;
