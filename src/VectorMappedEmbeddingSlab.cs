@@ -119,7 +119,8 @@ public sealed class VectorMappedEmbeddingSlab : IDisposable
 
     public unsafe float[] CopyAllFloats()
     {
-        if (FloatCount == 0 || Floats == 0) return [];
+        // A null base marks a disposed slab, whose Floats address is no longer mapped.
+        if (FloatCount == 0 || Floats == 0 || (nuint)(nint)_base == 0) return [];
         var values = GC.AllocateUninitializedArray<float>(FloatCount);
         new ReadOnlySpan<float>((void*)Floats, FloatCount).CopyTo(values);
         return values;

@@ -3,6 +3,7 @@ using BelvoNia.Format;
 using MishimaWire.Hashing;
 using LorrovexWire.IO;
 using Robotico.Result;
+using Robotico.Result.Errors;
 
 namespace BelvoNia.Storage;
 
@@ -93,6 +94,8 @@ public sealed partial class VectorWal
     /// </remarks>
     public Result Append(VectorWalOp op, ReadOnlySpan<byte> payload)
     {
+        // Replay refuses a frame over MaxReasonablePayload, so such a frame is never written.
+        if ((uint)payload.Length > MaxReasonablePayload) return Result.Error(PayloadTooLarge());
         lock (_gate)
         {
             try
@@ -127,7 +130,11 @@ public sealed partial class VectorWal
             {
                 int total = 0;
                 for (int i = 0; i < frames.Count; i++)
+                {
+                    // One oversized frame refuses the whole batch before anything is written.
+                    if ((uint)frames[i].Payload.Length > MaxReasonablePayload) return Result.Error(PayloadTooLarge());
                     total += 6 + frames[i].Payload.Length + 4;
+                }
 
                 // Leaving the buffer uninitialized is fine because WriteFrame fills every byte,
                 // and the per-frame sizes sum exactly to total.
@@ -332,6 +339,9 @@ public sealed partial class VectorWal
     /// </summary>
     private static Result ValidateExistingHeader(IFileAccessPort files, string path) => ValidateHeader(files.ReadAllBytes(path));
 
+    private static IError PayloadTooLarge() =>
+        VectorErrors.WalFrame($"WAL payload exceeds {MaxReasonablePayload} bytes. Hint: Replay refuses larger frames.");
+
     private static byte[] EncodeFrame(VectorWalOp op, ReadOnlySpan<byte> payload)
     {
         byte[] frame = new byte[6 + payload.Length + WalCrcSize];
@@ -344,8 +354,8 @@ public sealed partial class VectorWal
         int total = 6 + payload.Length + WalCrcSize;
         dest[0] = WalFrameMagic;
         dest[1] = (byte)op;
-        // The length is written as an unsigned little-endian 32-bit value; the reader bounds it by
-        // MaxReasonablePayload, and nothing here bounds it on write.
+        // The length is written as an unsigned little-endian 32-bit value; Append and AppendMany
+        // bound it by MaxReasonablePayload before writing, as the reader does.
         BinaryPrimitives.WriteUInt32LittleEndian(dest.Slice(2, 4), (uint)payload.Length);
         payload.CopyTo(dest.Slice(6));
         uint crc = ComputeCrc(op, payload);

@@ -731,8 +731,9 @@ public static class VectorWalCodec
 
         // The layout is inferred from the count and the total length alone. With count 0 both
         // tests match a 4-byte payload, and legacy wins, which yields an empty array.
-        bool legacy = payload.Length == 4 + (count * 8);
-        bool scoped = payload.Length == 4 + (count * (8 + 4));
+        // The products are taken in long so a corrupt count cannot wrap past the length check.
+        bool legacy = payload.Length == 4 + ((long)count * 8);
+        bool scoped = payload.Length == 4 + ((long)count * (8 + 4));
         if (!legacy && !scoped)
         {
             return Result.Error<ImmutableArray<(ulong, uint?)>>(VectorErrors.WalFrame("DeletePoints length mismatch."));

@@ -91,6 +91,10 @@ public class VectorSlabTests
             Assert.False(readOnly.TryWriteGrownFile(dir.File("grown"), 300, [1f, 1f, 1f, 1f]));
         }
 
+        VectorMappedEmbeddingSlab disposed = Open(path);
+        disposed.Dispose();
+        Assert.Empty(disposed.CopyAllFloats());
+
         using VectorMappedEmbeddingSlab writable = Open(path, writable: true);
         Assert.False(writable.TryWriteGrownFile(dir.File("grown"), 100, [1f, 1f, 1f, 1f]));
         Assert.False(File.Exists(dir.File("grown")));

@@ -30,6 +30,9 @@ public class VectorWalTests
         Ok(wal.Append(VectorWalOp.RegisterCollection, [1, 2]));
         Ok(wal.AppendMany([(VectorWalOp.UpsertPoint, [3]), (VectorWalOp.DeletePoint, [])]));
         Ok(Ok(VectorWal.OpenAppend(files, path)).Append(VectorWalOp.DropCollection, [4, 5, 6]));
+        byte[] oversized = new byte[(64 << 20) + 1];
+        Fails(wal.Append(VectorWalOp.UpsertPoint, oversized), VectorErrors.WalFrame);
+        Fails(wal.AppendMany([(VectorWalOp.UpsertPoint, [7]), (VectorWalOp.UpsertPoint, oversized)]), VectorErrors.WalFrame);
 
         var seen = new List<string>();
         Ok(Replay(files, path, seen));
