@@ -11,7 +11,7 @@ using BelvoNia.Format;
 
 namespace BelvoNia.Storage;
 
-/// <summary>Binary encoders for <see cref="MetaWalRecordType"/> frames.</summary>
+/// <summary>Binary encoders for <see cref="VectorWalOp"/> frames.</summary>
 public static class VectorWalCodec
 {
     /// <summary>Encode metadata for <see cref="VectorCatalogEntry"/> replay registration.</summary>
@@ -76,7 +76,7 @@ public static class VectorWalCodec
     }
 
     /// <summary>
-    /// Encode a point upsert for <see cref="MetaWalRecordType.UpsertPoint"/>: point id, collection id, dense dims,
+    /// Encode a point upsert for <see cref="VectorWalOp.UpsertPoint"/>: point id, collection id, dense dims,
     /// the float32 vector, then a v2 typed payload cell block (#178) and a v2 sparse lexical block (#179).
     /// Decoders treat a frame that ends after the vector or after the cells as having no payload or no sparse terms.
     /// </summary>
@@ -118,7 +118,7 @@ public static class VectorWalCodec
         return ms.ToArray();
     }
 
-    /// <summary>Try decoding <see cref="MetaWalRecordType.UpsertPoint"/> payloads.</summary>
+    /// <summary>Try decoding <see cref="VectorWalOp.UpsertPoint"/> payloads.</summary>
     public static Result<(VectorPointRecord Point, ImmutableArray<VectorPayloadCell> Cells, ImmutableArray<(string term, float weight)> SparseTerms)> TryDecodeUpsertPoint(ReadOnlySpan<byte> payload)
     {
         if (payload.Length < 8 + 4 + 4)
@@ -320,7 +320,7 @@ public static class VectorWalCodec
         return buf;
     }
 
-    /// <summary>Try decoding <see cref="MetaWalRecordType.DropCollection"/> payloads.</summary>
+    /// <summary>Try decoding <see cref="VectorWalOp.DropCollection"/> payloads.</summary>
     public static Result<uint> TryDecodeDropCollection(ReadOnlySpan<byte> payload)
     {
         if (payload.Length != 4)
@@ -333,7 +333,7 @@ public static class VectorWalCodec
 
     // Payload schema-on-write WAL records (#180).
 
-    /// <summary>Encode a <see cref="MetaWalRecordType.DefinePayloadField"/> payload (collectionId, fieldName, kind).</summary>
+    /// <summary>Encode a <see cref="VectorWalOp.DefinePayloadField"/> payload (collectionId, fieldName, kind).</summary>
     public static byte[] EncodeDefinePayloadField(uint collectionId, string fieldName, VectorPayloadKind kind)
     {
         // Whitespace-only or empty field names are rejected here, so a decoded zero-length name
@@ -358,7 +358,7 @@ public static class VectorWalCodec
         return ms.ToArray();
     }
 
-    /// <summary>Try decoding a <see cref="MetaWalRecordType.DefinePayloadField"/> payload.</summary>
+    /// <summary>Try decoding a <see cref="VectorWalOp.DefinePayloadField"/> payload.</summary>
     public static Result<VectorPayloadSchemaEntry> TryDecodeDefinePayloadField(ReadOnlySpan<byte> payload)
     {
         if (payload.Length < 4 + 2 + 1)
@@ -381,7 +381,7 @@ public static class VectorWalCodec
         return Result.Success(new VectorPayloadSchemaEntry(collectionId, fieldName, kind));
     }
 
-    /// <summary>Encode a <see cref="MetaWalRecordType.CreatePayloadIndex"/> payload (collectionId, fieldName).</summary>
+    /// <summary>Encode a <see cref="VectorWalOp.CreatePayloadIndex"/> payload (collectionId, fieldName).</summary>
     public static byte[] EncodeCreatePayloadIndex(uint collectionId, string fieldName)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(fieldName);
@@ -400,7 +400,7 @@ public static class VectorWalCodec
         return ms.ToArray();
     }
 
-    /// <summary>Try decoding a <see cref="MetaWalRecordType.CreatePayloadIndex"/> payload.</summary>
+    /// <summary>Try decoding a <see cref="VectorWalOp.CreatePayloadIndex"/> payload.</summary>
     public static Result<(uint CollectionId, string FieldName)> TryDecodeCreatePayloadIndex(ReadOnlySpan<byte> payload)
     {
         if (payload.Length < 4 + 2)
@@ -445,7 +445,7 @@ public static class VectorWalCodec
         return buf;
     }
 
-    /// <summary>Try decoding a <see cref="MetaWalRecordType.ConfigureHnsw"/> payload (16-byte legacy or 20-byte with flags).</summary>
+    /// <summary>Try decoding a <see cref="VectorWalOp.ConfigureHnsw"/> payload (16-byte legacy or 20-byte with flags).</summary>
     public static Result<(uint CollectionId, int M, int EfConstruction, int EfSearch, bool ExtendCandidates, bool ExtendPrune, bool KeepPrunedConnections)> TryDecodeConfigureHnsw(ReadOnlySpan<byte> payload)
     {
         if (payload.Length != 16 && payload.Length != 20)
@@ -475,7 +475,7 @@ public static class VectorWalCodec
     /// <summary>Flag bit 2 of <see cref="EncodeConfigureHnsw"/>: keep pruned links in place if capacity permits.</summary>
     public const int ConfigureHnswFlagKeepPruned = 0b100;
 
-    /// <summary>Encode the ANN index-readiness toggle (<see cref="MetaWalRecordType.SetAnnReady"/>): collectionId + ready byte.</summary>
+    /// <summary>Encode the ANN index-readiness toggle (<see cref="VectorWalOp.SetAnnReady"/>): collectionId + ready byte.</summary>
     public static byte[] EncodeSetAnnReady(uint collectionId, bool ready)
     {
         byte[] buf = new byte[5];
@@ -484,7 +484,7 @@ public static class VectorWalCodec
         return buf;
     }
 
-    /// <summary>Try decoding a <see cref="MetaWalRecordType.SetAnnReady"/> payload.</summary>
+    /// <summary>Try decoding a <see cref="VectorWalOp.SetAnnReady"/> payload.</summary>
     public static Result<(uint CollectionId, bool Ready)> TryDecodeSetAnnReady(ReadOnlySpan<byte> payload)
     {
         if (payload.Length != 5)
@@ -497,7 +497,7 @@ public static class VectorWalCodec
     }
 
     /// <summary>
-    /// Encode the per-collection IVF-PQ parameters (<see cref="MetaWalRecordType.ConfigureIvf"/>): collectionId, nlist,
+    /// Encode the per-collection IVF-PQ parameters (<see cref="VectorWalOp.ConfigureIvf"/>): collectionId, nlist,
     /// nprobe, subspaces, codebookSize, residual flag (21 bytes). The ANN-family selector for the IVF-PQ family (#184).
     /// </summary>
     public static byte[] EncodeConfigureIvf(uint collectionId, int nlist, int nprobe, int subspaces, int codebookSize, bool residual)
@@ -514,7 +514,7 @@ public static class VectorWalCodec
         return buf;
     }
 
-    /// <summary>Try decoding a <see cref="MetaWalRecordType.ConfigureIvf"/> payload.</summary>
+    /// <summary>Try decoding a <see cref="VectorWalOp.ConfigureIvf"/> payload.</summary>
     public static Result<(uint CollectionId, int Nlist, int Nprobe, int Subspaces, int CodebookSize, bool Residual)> TryDecodeConfigureIvf(ReadOnlySpan<byte> payload)
     {
         if (payload.Length != 21)
@@ -531,7 +531,7 @@ public static class VectorWalCodec
             payload[20] != 0));
     }
 
-    /// <summary>Encode a <see cref="MetaWalRecordType.RegisterTenant"/> payload (tenantId, name, maxRamBytes, maxQps, maxStorageBytes, defaultTtlMs[, maxConcurrentOps]) (#260).</summary>
+    /// <summary>Encode a <see cref="VectorWalOp.RegisterTenant"/> payload (tenantId, name, maxRamBytes, maxQps, maxStorageBytes, defaultTtlMs[, maxConcurrentOps]) (#260).</summary>
     public static byte[] EncodeRegisterTenant(uint tenantId, string name, long maxRamBytes, double maxQps, long maxStorageBytes, long defaultTtlMilliseconds = 0, int maxConcurrentOps = 0)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(name);
@@ -569,7 +569,7 @@ public static class VectorWalCodec
         return ms.ToArray();
     }
 
-    /// <summary>Try decoding a <see cref="MetaWalRecordType.RegisterTenant"/> payload.</summary>
+    /// <summary>Try decoding a <see cref="VectorWalOp.RegisterTenant"/> payload.</summary>
     public static Result<(uint TenantId, string Name, long MaxRamBytes, double MaxQps, long MaxStorageBytes, long DefaultTtlMilliseconds, int MaxConcurrentOps)> TryDecodeRegisterTenant(ReadOnlySpan<byte> payload)
     {
         // 30 bytes is the smallest legacy frame, which has an empty name. The exact-length check
@@ -604,7 +604,7 @@ public static class VectorWalCodec
         return Result.Success((tenantId, name, maxRamBytes, maxQps, maxStorageBytes, defaultTtlMilliseconds, maxConcurrentOps));
     }
 
-    /// <summary>Encode a <see cref="MetaWalRecordType.SetTenantBudgets"/> payload (tenantId, maxRamBytes, maxQps, maxStorageBytes[, defaultTtlMs[, maxConcurrentOps]]) (#260).</summary>
+    /// <summary>Encode a <see cref="VectorWalOp.SetTenantBudgets"/> payload (tenantId, maxRamBytes, maxQps, maxStorageBytes[, defaultTtlMs[, maxConcurrentOps]]) (#260).</summary>
     public static byte[] EncodeSetTenantBudgets(uint tenantId, long maxRamBytes, double maxQps, long maxStorageBytes, long defaultTtlMilliseconds = 0, int maxConcurrentOps = 0)
     {
         // Always 40 bytes. The offsets are 0 id, 4 ram, 12 qps, 20 storage, 28 TTL and 36 max
@@ -619,7 +619,7 @@ public static class VectorWalCodec
         return buf;
     }
 
-    /// <summary>Try decoding a <see cref="MetaWalRecordType.SetTenantBudgets"/> payload (28-byte legacy, 36-byte with default TTL, or 40-byte adding the Deep Audit #338 max-concurrent-ops tail).</summary>
+    /// <summary>Try decoding a <see cref="VectorWalOp.SetTenantBudgets"/> payload (28-byte legacy, 36-byte with default TTL, or 40-byte adding the Deep Audit #338 max-concurrent-ops tail).</summary>
     public static Result<(uint TenantId, long MaxRamBytes, double MaxQps, long MaxStorageBytes, long DefaultTtlMilliseconds, int MaxConcurrentOps)> TryDecodeSetTenantBudgets(ReadOnlySpan<byte> payload)
     {
         if (payload.Length != 28 && payload.Length != 36 && payload.Length != 40)
@@ -636,10 +636,10 @@ public static class VectorWalCodec
             payload.Length == 40 ? BinaryPrimitives.ReadInt32LittleEndian(payload.Slice(36, 4)) : 0));
     }
 
-    /// <summary>Encode a <see cref="MetaWalRecordType.SetCostMode"/> payload (single cost-mode byte) (#262).</summary>
+    /// <summary>Encode a <see cref="VectorWalOp.SetCostMode"/> payload (single cost-mode byte) (#262).</summary>
     public static byte[] EncodeSetCostMode(byte mode) => [mode];
 
-    /// <summary>Try decoding a <see cref="MetaWalRecordType.SetCostMode"/> payload (1 byte).</summary>
+    /// <summary>Try decoding a <see cref="VectorWalOp.SetCostMode"/> payload (1 byte).</summary>
     public static Result<byte> TryDecodeSetCostMode(ReadOnlySpan<byte> payload)
     {
         if (payload.Length != 1)
@@ -651,7 +651,7 @@ public static class VectorWalCodec
     }
 
     /// <summary>
-    /// Encode a multi-row soft-delete (<see cref="MetaWalRecordType.DeletePoints"/>). Legacy layout (collection-less):
+    /// Encode a multi-row soft-delete (<see cref="VectorWalOp.DeletePoints"/>). Legacy layout (collection-less):
     /// uint32 count + count × uint64 point ids. Scoped layout (#181): uint32 count + count × (uint64 pointId +
     /// uint32 collectionId). The payload length for the count disambiguates the two.
     /// </summary>
@@ -760,7 +760,7 @@ public static class VectorWalCodec
         return builder.ToImmutable();
     }
 
-    /// <summary>Encode a <see cref="MetaWalRecordType.BindCollectionTenant"/> payload (collectionId, tenantId) (#260).</summary>
+    /// <summary>Encode a <see cref="VectorWalOp.BindCollectionTenant"/> payload (collectionId, tenantId) (#260).</summary>
     public static byte[] EncodeBindCollectionTenant(uint collectionId, uint tenantId)
     {
         byte[] buf = new byte[8];
@@ -769,7 +769,7 @@ public static class VectorWalCodec
         return buf;
     }
 
-    /// <summary>Try decoding a <see cref="MetaWalRecordType.BindCollectionTenant"/> payload (8 bytes).</summary>
+    /// <summary>Try decoding a <see cref="VectorWalOp.BindCollectionTenant"/> payload (8 bytes).</summary>
     public static Result<(uint CollectionId, uint TenantId)> TryDecodeBindCollectionTenant(ReadOnlySpan<byte> payload)
     {
         if (payload.Length != 8)
@@ -782,7 +782,7 @@ public static class VectorWalCodec
             BinaryPrimitives.ReadUInt32LittleEndian(payload.Slice(4, 4))));
     }
 
-    /// <summary>Encode a <see cref="MetaWalRecordType.ConfigureDiskAnn"/> payload (collectionId, maxDegree, alpha, beamWidth, subspaces, codebookSize) (#261).</summary>
+    /// <summary>Encode a <see cref="VectorWalOp.ConfigureDiskAnn"/> payload (collectionId, maxDegree, alpha, beamWidth, subspaces, codebookSize) (#261).</summary>
     public static byte[] EncodeConfigureDiskAnn(uint collectionId, int maxDegree, float alpha, int beamWidth, int subspaces, int codebookSize)
     {
         // Fixed size of 24 bytes. Alpha is the only float field and sits at offset 8, between
@@ -797,7 +797,7 @@ public static class VectorWalCodec
         return buf;
     }
 
-    /// <summary>Try decoding a <see cref="MetaWalRecordType.ConfigureDiskAnn"/> payload (24 bytes).</summary>
+    /// <summary>Try decoding a <see cref="VectorWalOp.ConfigureDiskAnn"/> payload (24 bytes).</summary>
     public static Result<(uint CollectionId, int MaxDegree, float Alpha, int BeamWidth, int Subspaces, int CodebookSize)> TryDecodeConfigureDiskAnn(ReadOnlySpan<byte> payload)
     {
         if (payload.Length != 24)
@@ -814,7 +814,7 @@ public static class VectorWalCodec
             BinaryPrimitives.ReadInt32LittleEndian(payload.Slice(20, 4))));
     }
 
-    /// <summary>Encode a <see cref="MetaWalRecordType.SetCollectionTier"/> payload (uint32 collectionId, byte tier, byte warmupPolicy).</summary>
+    /// <summary>Encode a <see cref="VectorWalOp.SetCollectionTier"/> payload (uint32 collectionId, byte tier, byte warmupPolicy).</summary>
     public static byte[] EncodeSetCollectionTier(uint collectionId, byte tier, byte warmupPolicy)
     {
         // Fixed size of 6 bytes. Tier and warmupPolicy are raw bytes and are not checked against
@@ -826,7 +826,7 @@ public static class VectorWalCodec
         return buf;
     }
 
-    /// <summary>Try decoding a <see cref="MetaWalRecordType.SetCollectionTier"/> payload (6 bytes).</summary>
+    /// <summary>Try decoding a <see cref="VectorWalOp.SetCollectionTier"/> payload (6 bytes).</summary>
     public static Result<(uint CollectionId, byte Tier, byte WarmupPolicy)> TryDecodeSetCollectionTier(ReadOnlySpan<byte> payload)
     {
         if (payload.Length != 6)
@@ -840,7 +840,7 @@ public static class VectorWalCodec
             payload[5]));
     }
 
-    /// <summary>Encode a <see cref="MetaWalRecordType.SetCollectionMemoryBudget"/> payload (uint32 collectionId, int64 maxAnnResidentBytes).</summary>
+    /// <summary>Encode a <see cref="VectorWalOp.SetCollectionMemoryBudget"/> payload (uint32 collectionId, int64 maxAnnResidentBytes).</summary>
     public static byte[] EncodeSetCollectionMemoryBudget(uint collectionId, long maxAnnResidentBytes)
     {
         // Fixed size of 12 bytes. The budget is written as given, including zero or negative
@@ -851,7 +851,7 @@ public static class VectorWalCodec
         return buf;
     }
 
-    /// <summary>Try decoding a <see cref="MetaWalRecordType.SetCollectionMemoryBudget"/> payload (12 bytes).</summary>
+    /// <summary>Try decoding a <see cref="VectorWalOp.SetCollectionMemoryBudget"/> payload (12 bytes).</summary>
     public static Result<(uint CollectionId, long MaxAnnResidentBytes)> TryDecodeSetCollectionMemoryBudget(ReadOnlySpan<byte> payload)
     {
         if (payload.Length != 12)
@@ -865,7 +865,7 @@ public static class VectorWalCodec
     }
 
     /// <summary>
-    /// Encode a per-point TTL expiry (<see cref="MetaWalRecordType.SetPointExpiry"/>). Legacy layout (#265) is
+    /// Encode a per-point TTL expiry (<see cref="VectorWalOp.SetPointExpiry"/>). Legacy layout (#265) is
     /// ulong pointId + int64 expiresAtUnixMilliseconds. Deep Audit (#338) scoped layout appends uint32 collectionId
     /// after pointId for multi-collection-safe replay.
     /// </summary>
@@ -888,7 +888,7 @@ public static class VectorWalCodec
         return buf;
     }
 
-    /// <summary>Try decoding a <see cref="MetaWalRecordType.SetPointExpiry"/> payload (16 bytes legacy, 20 scoped).</summary>
+    /// <summary>Try decoding a <see cref="VectorWalOp.SetPointExpiry"/> payload (16 bytes legacy, 20 scoped).</summary>
     public static Result<(ulong PointId, long ExpiresAtUnixMilliseconds, uint? CollectionId)> TryDecodeSetPointExpiry(ReadOnlySpan<byte> payload)
     {
         if (payload.Length == 8 + 8)
