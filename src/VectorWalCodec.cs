@@ -36,7 +36,7 @@ public static class VectorWalCodec
         ms.Write(scratch.Slice(0, 4));
         ms.WriteByte(entry.Metric);
 
-        // Multi-tenant shared-nothing (#116): optional trailing Modality byte.
+        // Optional trailing Modality byte.
         // Frames without the trailing byte decode as Modality=0 (dense).
         ms.WriteByte(entry.Modality);
 
@@ -69,7 +69,7 @@ public static class VectorWalCodec
         uint dimensions = BinaryPrimitives.ReadUInt32LittleEndian(payload.Slice(6 + nameLen, 4));
         byte metric = payload[6 + nameLen + 4];
 
-        // Multi-tenant: Modality is optional so legacy 11-byte frames keep decoding as dense (0).
+        // Modality is optional so legacy 11-byte frames keep decoding as dense (0).
         byte modality = payload.Length > expected ? payload[expected] : (byte)0;
 
         return Result.Success(new VectorCatalogEntry(collectionId, name, dimensions, metric, modality));
@@ -77,7 +77,7 @@ public static class VectorWalCodec
 
     /// <summary>
     /// Encode a point upsert for <see cref="VectorWalOp.UpsertPoint"/>: point id, collection id, dense dims,
-    /// the float32 vector, then a v2 typed payload cell block (#178) and a v2 sparse lexical block (#179).
+    /// the float32 vector, then a v2 typed payload cell block and a v2 sparse lexical block.
     /// Decoders treat a frame that ends after the vector or after the cells as having no payload or no sparse terms.
     /// </summary>
     public static byte[] EncodeUpsertPoint(
@@ -270,7 +270,7 @@ public static class VectorWalCodec
 
     /// <summary>
     /// Encode a point delete. Legacy layout (collection-less, back-compat for v1/v2 WAL replay) is just the 8-byte
-    /// id. A scoped delete appends a little-endian uint32 collection id (#181).
+    /// id. A scoped delete appends a little-endian uint32 collection id.
     /// </summary>
     public static byte[] EncodeDeletePoint(ulong pointId, uint? collectionId = null)
     {
@@ -291,7 +291,7 @@ public static class VectorWalCodec
 
     /// <summary>
     /// Decode a point-delete payload into (pointId, collectionId?). 8 bytes = legacy collection-less (returns null);
-    /// 12 bytes = scoped delete carrying the collection id (#181).
+    /// 12 bytes = scoped delete carrying the collection id.
     /// </summary>
     public static Result<(ulong PointId, uint? CollectionId)> TryDecodeDeletePoint(ReadOnlySpan<byte> payload)
     {
@@ -331,7 +331,7 @@ public static class VectorWalCodec
         return Result.Success(BinaryPrimitives.ReadUInt32LittleEndian(payload));
     }
 
-    // Payload schema-on-write WAL records (#180).
+    // Payload schema-on-write WAL records.
 
     /// <summary>Encode a <see cref="VectorWalOp.DefinePayloadField"/> payload (collectionId, fieldName, kind).</summary>
     public static byte[] EncodeDefinePayloadField(uint collectionId, string fieldName, VectorPayloadKind kind)
@@ -422,7 +422,7 @@ public static class VectorWalCodec
     }
 
     /// <summary>
-    /// Per-collection HNSW hyper-parameters (#188). Encoded as <c>uint32 collectionId, int32 m, int32 efConstruction,
+    /// Per-collection HNSW hyper-parameters. Encoded as <c>uint32 collectionId, int32 m, int32 efConstruction,
     /// int32 efSearch, int32 flags</c> (20 bytes). The flags bitmask carries the hnswlib
     /// <see cref="VectorCollectionHnswOptions.ExtendCandidates"/> / <see cref="VectorCollectionHnswOptions.ExtendPrune"/>
     /// / <see cref="VectorCollectionHnswOptions.KeepPrunedConnections"/> switches. Older 16-byte frames decode with all
@@ -498,7 +498,7 @@ public static class VectorWalCodec
 
     /// <summary>
     /// Encode the per-collection IVF-PQ parameters (<see cref="VectorWalOp.ConfigureIvf"/>): collectionId, nlist,
-    /// nprobe, subspaces, codebookSize, residual flag (21 bytes). The ANN-family selector for the IVF-PQ family (#184).
+    /// nprobe, subspaces, codebookSize, residual flag (21 bytes). The ANN-family selector for the IVF-PQ family.
     /// </summary>
     public static byte[] EncodeConfigureIvf(uint collectionId, int nlist, int nprobe, int subspaces, int codebookSize, bool residual)
     {
@@ -531,7 +531,7 @@ public static class VectorWalCodec
             payload[20] != 0));
     }
 
-    /// <summary>Encode a <see cref="VectorWalOp.RegisterTenant"/> payload (tenantId, name, maxRamBytes, maxQps, maxStorageBytes, defaultTtlMs[, maxConcurrentOps]) (#260).</summary>
+    /// <summary>Encode a <see cref="VectorWalOp.RegisterTenant"/> payload (tenantId, name, maxRamBytes, maxQps, maxStorageBytes, defaultTtlMs[, maxConcurrentOps]).</summary>
     public static byte[] EncodeRegisterTenant(uint tenantId, string name, long maxRamBytes, double maxQps, long maxStorageBytes, long defaultTtlMilliseconds = 0, int maxConcurrentOps = 0)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(name);
@@ -557,11 +557,11 @@ public static class VectorWalCodec
         BinaryPrimitives.WriteInt64LittleEndian(scratch.Slice(0, 8), maxStorageBytes);
         ms.Write(scratch.Slice(0, 8));
 
-        // TTL v2 (#265): default point TTL rides as an 8-byte tail so legacy 30-byte frames keep decoding.
+        // v2: the default point TTL rides as an 8-byte tail so legacy 30-byte frames keep decoding.
         BinaryPrimitives.WriteInt64LittleEndian(scratch.Slice(0, 8), defaultTtlMilliseconds);
         ms.Write(scratch.Slice(0, 8));
 
-        // Max concurrent ops (#338) ride as a trailing 4-byte int32; legacy 38-byte frames
+        // Max concurrent ops ride as a trailing 4-byte int32; legacy 38-byte frames
         // without it decode as unlimited concurrency.
         BinaryPrimitives.WriteInt32LittleEndian(scratch.Slice(0, 4), maxConcurrentOps);
         ms.Write(scratch.Slice(0, 4));
@@ -581,7 +581,7 @@ public static class VectorWalCodec
 
         uint tenantId = BinaryPrimitives.ReadUInt32LittleEndian(payload.Slice(0, 4));
         ushort nameLen = BinaryPrimitives.ReadUInt16LittleEndian(payload.Slice(4, 2));
-        // v2 frame = legacy + 8-byte default TTL; Deep Audit #338 adds a 4-byte max-concurrent-ops tail.
+        // v2 frame = legacy + 8-byte default TTL; v3 adds a 4-byte max-concurrent-ops tail.
         int expected = 2 + 4 + nameLen + (8 * 3);
         bool v1 = payload.Length == expected;
         bool v2 = payload.Length == expected + 8;
@@ -604,7 +604,7 @@ public static class VectorWalCodec
         return Result.Success((tenantId, name, maxRamBytes, maxQps, maxStorageBytes, defaultTtlMilliseconds, maxConcurrentOps));
     }
 
-    /// <summary>Encode a <see cref="VectorWalOp.SetTenantBudgets"/> payload (tenantId, maxRamBytes, maxQps, maxStorageBytes[, defaultTtlMs[, maxConcurrentOps]]) (#260).</summary>
+    /// <summary>Encode a <see cref="VectorWalOp.SetTenantBudgets"/> payload (tenantId, maxRamBytes, maxQps, maxStorageBytes[, defaultTtlMs[, maxConcurrentOps]]).</summary>
     public static byte[] EncodeSetTenantBudgets(uint tenantId, long maxRamBytes, double maxQps, long maxStorageBytes, long defaultTtlMilliseconds = 0, int maxConcurrentOps = 0)
     {
         // Always 40 bytes. The offsets are 0 id, 4 ram, 12 qps, 20 storage, 28 TTL and 36 max
@@ -619,7 +619,7 @@ public static class VectorWalCodec
         return buf;
     }
 
-    /// <summary>Try decoding a <see cref="VectorWalOp.SetTenantBudgets"/> payload (28-byte legacy, 36-byte with default TTL, or 40-byte adding the Deep Audit #338 max-concurrent-ops tail).</summary>
+    /// <summary>Try decoding a <see cref="VectorWalOp.SetTenantBudgets"/> payload (28-byte legacy, 36-byte with default TTL, or 40-byte adding the max-concurrent-ops tail).</summary>
     public static Result<(uint TenantId, long MaxRamBytes, double MaxQps, long MaxStorageBytes, long DefaultTtlMilliseconds, int MaxConcurrentOps)> TryDecodeSetTenantBudgets(ReadOnlySpan<byte> payload)
     {
         if (payload.Length != 28 && payload.Length != 36 && payload.Length != 40)
@@ -636,7 +636,7 @@ public static class VectorWalCodec
             payload.Length == 40 ? BinaryPrimitives.ReadInt32LittleEndian(payload.Slice(36, 4)) : 0));
     }
 
-    /// <summary>Encode a <see cref="VectorWalOp.SetCostMode"/> payload (single cost-mode byte) (#262).</summary>
+    /// <summary>Encode a <see cref="VectorWalOp.SetCostMode"/> payload (single cost-mode byte).</summary>
     public static byte[] EncodeSetCostMode(byte mode) => [mode];
 
     /// <summary>Try decoding a <see cref="VectorWalOp.SetCostMode"/> payload (1 byte).</summary>
@@ -652,7 +652,7 @@ public static class VectorWalCodec
 
     /// <summary>
     /// Encode a multi-row soft-delete (<see cref="VectorWalOp.DeletePoints"/>). Legacy layout (collection-less):
-    /// uint32 count + count × uint64 point ids. Scoped layout (#181): uint32 count + count × (uint64 pointId +
+    /// uint32 count + count × uint64 point ids. Scoped layout: uint32 count + count × (uint64 pointId +
     /// uint32 collectionId). The payload length for the count disambiguates the two.
     /// </summary>
     public static byte[] EncodeDeletePoints(IReadOnlyList<ulong> pointIds)
@@ -664,7 +664,7 @@ public static class VectorWalCodec
 
     /// <summary>
     /// Encode a multi-row soft-delete spanning multiple collections from <c>(collectionId, pointId)</c> keys. This is
-    /// the V4 "all-or-nothing across collections" primitive (#255): every key carries its collection id so a committed
+    /// the "all-or-nothing across collections" primitive: every key carries its collection id so a committed
     /// batch replays atomically even when it touches several collections.
     /// </summary>
     public static byte[] EncodeDeletePoints(IReadOnlyList<(uint CollectionId, ulong PointId)> keys)
@@ -688,7 +688,7 @@ public static class VectorWalCodec
     }
 
     /// <summary>
-    /// Encode a multi-row soft-delete carrying a single collection id from bare point ids (#255 streaming path uses
+    /// Encode a multi-row soft-delete carrying a single collection id from bare point ids (the streaming path uses
     /// the per-key overload; this overload remains for collection-scoped builders/tests).
     /// Legacy collection-less layout is used only when <paramref name="collectionId"/> is
     /// <see langword="null"/> (rare external WAL producers); callers with a real id use the scoped layout.
@@ -718,7 +718,7 @@ public static class VectorWalCodec
 
     /// <summary>
     /// Decode a multi-row soft-delete payload into <c>(pointId, collectionId?)</c> pairs. The collection id is null for
-    /// legacy collection-less frames and present for scoped frames (#181).
+    /// legacy collection-less frames and present for scoped frames.
     /// </summary>
     public static Result<ImmutableArray<(ulong PointId, uint? CollectionId)>> TryDecodeDeletePoints(ReadOnlySpan<byte> payload)
     {
@@ -760,7 +760,7 @@ public static class VectorWalCodec
         return builder.ToImmutable();
     }
 
-    /// <summary>Encode a <see cref="VectorWalOp.BindCollectionTenant"/> payload (collectionId, tenantId) (#260).</summary>
+    /// <summary>Encode a <see cref="VectorWalOp.BindCollectionTenant"/> payload (collectionId, tenantId).</summary>
     public static byte[] EncodeBindCollectionTenant(uint collectionId, uint tenantId)
     {
         byte[] buf = new byte[8];
@@ -782,7 +782,7 @@ public static class VectorWalCodec
             BinaryPrimitives.ReadUInt32LittleEndian(payload.Slice(4, 4))));
     }
 
-    /// <summary>Encode a <see cref="VectorWalOp.ConfigureDiskAnn"/> payload (collectionId, maxDegree, alpha, beamWidth, subspaces, codebookSize) (#261).</summary>
+    /// <summary>Encode a <see cref="VectorWalOp.ConfigureDiskAnn"/> payload (collectionId, maxDegree, alpha, beamWidth, subspaces, codebookSize).</summary>
     public static byte[] EncodeConfigureDiskAnn(uint collectionId, int maxDegree, float alpha, int beamWidth, int subspaces, int codebookSize)
     {
         // Fixed size of 24 bytes. Alpha is the only float field and sits at offset 8, between
@@ -865,8 +865,8 @@ public static class VectorWalCodec
     }
 
     /// <summary>
-    /// Encode a per-point TTL expiry (<see cref="VectorWalOp.SetPointExpiry"/>). Legacy layout (#265) is
-    /// ulong pointId + int64 expiresAtUnixMilliseconds. Deep Audit (#338) scoped layout appends uint32 collectionId
+    /// Encode a per-point TTL expiry (<see cref="VectorWalOp.SetPointExpiry"/>). Legacy layout is
+    /// ulong pointId + int64 expiresAtUnixMilliseconds. The scoped layout appends uint32 collectionId
     /// after pointId for multi-collection-safe replay.
     /// </summary>
     public static byte[] EncodeSetPointExpiry(ulong pointId, long expiresAtUnixMilliseconds, uint? collectionId = null)
