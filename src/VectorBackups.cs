@@ -81,7 +81,7 @@ public static class VectorBackupManifestCodec
             return Result.Error<VectorBackupManifest>(VectorErrors.Restore("Backup manifest truncated. Hint: incomplete MVB1 bundle."));
         }
 
-        if (!bytes[..4].SequenceEqual(VectorBackupFormatConstants.Magic))
+        if (!bytes[..VectorBackupFormatConstants.MagicByteLength].SequenceEqual(VectorBackupFormatConstants.Magic))
         {
             return Result.Error<VectorBackupManifest>(VectorErrors.Restore("Backup manifest magic mismatch (expected MVB1)."));
         }

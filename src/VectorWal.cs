@@ -133,7 +133,7 @@ public sealed partial class VectorWal
                 {
                     // One oversized frame refuses the whole batch before anything is written.
                     if ((uint)frames[i].Payload.Length > MaxReasonablePayload) return Result.Error(PayloadTooLarge());
-                    total += 6 + frames[i].Payload.Length + 4;
+                    total += VectorWalConstants.FrameHeadByteLength + frames[i].Payload.Length + WalCrcSize;
                 }
 
                 // Leaving the buffer uninitialized is fine because WriteFrame fills every byte,
@@ -189,14 +189,14 @@ public sealed partial class VectorWal
         using FileStream stream = new(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 65536, FileOptions.SequentialScan);
         // The 4-byte header holds three magic bytes followed by one version byte, the same layout
         // CreateHeader writes.
-        Span<byte> hdr = stackalloc byte[4];
-        if (stream.Read(hdr) != 4)
+        Span<byte> hdr = stackalloc byte[VectorWalConstants.HeaderByteLength];
+        if (stream.Read(hdr) != VectorWalConstants.HeaderByteLength)
             return Result.Error(VectorErrors.WalFrame("WAL truncated at header."));
         Result headerResult = ValidateHeader(hdr);
         if (headerResult.IsError(out var headerErr)) return Result.Error(headerErr);
 
-        byte[] head6 = new byte[6];
-        byte[] crcBuf = new byte[4];
+        byte[] head6 = new byte[VectorWalConstants.FrameHeadByteLength];
+        byte[] crcBuf = new byte[WalCrcSize];
 
         // The loop ends only at exact end of stream; any partial trailing frame surfaces as a
         // truncation error rather than being ignored, so a torn final append stops replay with an
@@ -247,7 +247,7 @@ public sealed partial class VectorWal
         Result headerResult = ValidateHeader(bytes);
         if (headerResult.IsError(out var headerErr)) return Result.Error(headerErr);
 
-        int offset = 4;
+        int offset = VectorWalConstants.HeaderByteLength;
         while (offset < bytes.Length)
         {
             Result<int> frameRes = TryConsumeFrame(bytes, offset, apply);
@@ -278,7 +278,7 @@ public sealed partial class VectorWal
 
     private static Result<int> TryConsumeFrame(byte[] bytes, int offset, Func<VectorWalOp, byte[], Result> apply)
     {
-        if (offset + 6 > bytes.Length)
+        if (offset + VectorWalConstants.FrameHeadByteLength > bytes.Length)
             return Result.Error<int>(VectorErrors.WalFrame("WAL truncated at frame header."));
 
         if (bytes[offset] != WalFrameMagic)
@@ -289,7 +289,7 @@ public sealed partial class VectorWal
         if (len > MaxReasonablePayload)
             return Result.Error<int>(VectorErrors.WalFrame("WAL payload length unreasonable."));
 
-        int payloadStart = offset + 6;
+        int payloadStart = offset + VectorWalConstants.FrameHeadByteLength;
         int payloadEnd = payloadStart + (int)len;
         // len is capped at 64 MiB, so payloadStart plus len stays well inside int range for any
         // byte array; the check therefore catches a short tail instead of wrapping.
@@ -322,7 +322,7 @@ public sealed partial class VectorWal
 
     private static Result ValidateHeader(ReadOnlySpan<byte> bytes)
     {
-        if (bytes.Length < 4)
+        if (bytes.Length < VectorWalConstants.HeaderByteLength)
             return Result.Error(VectorErrors.WalFrame("WAL truncated at header."));
         if (bytes[0] != WalMagic0 || bytes[1] != WalMagic1 || bytes[2] != WalMagic2)
             return Result.Error(VectorErrors.WalMagic("WAL magic mismatch."));
@@ -344,22 +344,22 @@ public sealed partial class VectorWal
 
     private static byte[] EncodeFrame(VectorWalOp op, ReadOnlySpan<byte> payload)
     {
-        byte[] frame = new byte[6 + payload.Length + WalCrcSize];
+        byte[] frame = new byte[VectorWalConstants.FrameHeadByteLength + payload.Length + WalCrcSize];
         WriteFrame(frame, op, payload);
         return frame;
     }
 
     private static int WriteFrame(Span<byte> dest, VectorWalOp op, ReadOnlySpan<byte> payload)
     {
-        int total = 6 + payload.Length + WalCrcSize;
+        int total = VectorWalConstants.FrameHeadByteLength + payload.Length + WalCrcSize;
         dest[0] = WalFrameMagic;
         dest[1] = (byte)op;
         // The length is written as an unsigned little-endian 32-bit value; Append and AppendMany
         // bound it by MaxReasonablePayload before writing, as the reader does.
         BinaryPrimitives.WriteUInt32LittleEndian(dest.Slice(2, 4), (uint)payload.Length);
-        payload.CopyTo(dest.Slice(6));
+        payload.CopyTo(dest.Slice(VectorWalConstants.FrameHeadByteLength));
         uint crc = ComputeCrc(op, payload);
-        BinaryPrimitives.WriteUInt32LittleEndian(dest.Slice(6 + payload.Length, WalCrcSize), crc);
+        BinaryPrimitives.WriteUInt32LittleEndian(dest.Slice(VectorWalConstants.FrameHeadByteLength + payload.Length, WalCrcSize), crc);
         return total;
     }
 
