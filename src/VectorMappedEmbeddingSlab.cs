@@ -68,7 +68,7 @@ public sealed class VectorMappedEmbeddingSlab : IDisposable
     {
         // A null base marks a disposed slab; reads after Dispose return false instead of touching
         // unmapped memory.
-        if (slot < 0 || slot >= NextSlot || destination.Length != Dimensions || (nuint)(nint)_base == 0) return false;
+        if (slot < 0 || slot >= NextSlot || destination.Length != Dimensions || _base == null) return false;
         // slot * Dimensions stays in range because slot < NextSlot and the header check bounds
         // NextSlot × Dimensions.
         new ReadOnlySpan<float>((float*)Floats + (slot * Dimensions), Dimensions).CopyTo(destination);
@@ -77,7 +77,7 @@ public sealed class VectorMappedEmbeddingSlab : IDisposable
 
     public unsafe bool TryWriteSlot(int slot, ReadOnlySpan<float> dense)
     {
-        if (!_writable || slot < 0 || slot >= NextSlot || dense.Length != Dimensions || (nuint)(nint)_base == 0) return false;
+        if (!_writable || slot < 0 || slot >= NextSlot || dense.Length != Dimensions || _base == null) return false;
         dense.CopyTo(new Span<float>((float*)Floats + (slot * Dimensions), Dimensions));
         return true;
     }
@@ -85,7 +85,7 @@ public sealed class VectorMappedEmbeddingSlab : IDisposable
     public unsafe bool TryWriteGrownFile(string destinationPath, ulong pointId, ReadOnlySpan<float> dense)
     {
         // A point id that already has a slot cannot be added again; the grown copy only appends.
-        if (!_writable || dense.Length != Dimensions || (nuint)(nint)_base == 0 || string.IsNullOrWhiteSpace(destinationPath)
+        if (!_writable || dense.Length != Dimensions || _base == null || string.IsNullOrWhiteSpace(destinationPath)
             || Slots.ContainsKey(pointId)) return false;
         try
         {
@@ -103,7 +103,7 @@ public sealed class VectorMappedEmbeddingSlab : IDisposable
     public unsafe bool TryWriteCompactedFile(string destinationPath, IReadOnlyDictionary<ulong, int> liveSlots)
     {
         // Compaction must drop at least one slot; an empty or full live set is refused.
-        if (!_writable || (nuint)(nint)_base == 0 || liveSlots is null || liveSlots.Count == 0
+        if (!_writable || _base == null || liveSlots is null || liveSlots.Count == 0
             || liveSlots.Count >= NextSlot || string.IsNullOrWhiteSpace(destinationPath)) return false;
         try
         {
@@ -120,7 +120,7 @@ public sealed class VectorMappedEmbeddingSlab : IDisposable
     public unsafe float[] CopyAllFloats()
     {
         // A null base marks a disposed slab, whose Floats address is no longer mapped.
-        if (FloatCount == 0 || Floats == 0 || (nuint)(nint)_base == 0) return [];
+        if (FloatCount == 0 || Floats == 0 || _base == null) return [];
         var values = GC.AllocateUninitializedArray<float>(FloatCount);
         new ReadOnlySpan<float>((void*)Floats, FloatCount).CopyTo(values);
         return values;
@@ -130,7 +130,7 @@ public sealed class VectorMappedEmbeddingSlab : IDisposable
     {
         if (_disposed) return;
         _disposed = true;
-        if ((nuint)(nint)_base != 0)
+        if (_base != null)
         {
             // Releases the pointer taken in TryBind before the view is disposed.
             _view.SafeMemoryMappedViewHandle.ReleasePointer();
@@ -146,7 +146,7 @@ public sealed class VectorMappedEmbeddingSlab : IDisposable
         // The acquired pointer must be released exactly once: here on failure, otherwise in
         // Dispose.
         view.SafeMemoryMappedViewHandle.AcquirePointer(ref ptr);
-        if ((nuint)(nint)ptr == 0 || !TryParseHeader(ptr, view.Capacity, out var parsed))
+        if (ptr == null || !TryParseHeader(ptr, view.Capacity, out var parsed))
         {
             view.SafeMemoryMappedViewHandle.ReleasePointer(); view.Dispose(); file.Dispose(); return false;
         }

@@ -659,7 +659,7 @@ public static class VectorWalCodec
     {
         // Passes a null collection id, so this overload always produces the legacy 8-byte-stride
         // layout.
-        return EncodeDeletePoints(pointIds, (uint?)null);
+        return EncodeDeletePoints(pointIds, null);
     }
 
     /// <summary>
@@ -741,7 +741,7 @@ public static class VectorWalCodec
 
         // Reached only when exactly one layout, or the zero-count case, matched the length. Every
         // slice in ReadDeletePoints therefore stays inside the payload.
-        return Result.Success(legacy ? ReadDeletePoints(payload, count, scoped: false) : ReadDeletePoints(payload, count, scoped: true));
+        return Result.Success(ReadDeletePoints(payload, count, scoped: !legacy));
     }
 
     private static ImmutableArray<(ulong PointId, uint? CollectionId)> ReadDeletePoints(ReadOnlySpan<byte> payload, uint count, bool scoped)
